@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using DiskToolkit.Helpers;
+using DiskToolkit.Models;
+using DiskToolkit.Services;
+using DiskToolkit.ViewModels;
+
+namespace DiskToolkit.Views
+{
+    public partial class VersionResultsWindow : Window
+    {
+        public VersionResultsWindow(VersionCheckResult result)
+        {
+            InitializeComponent();
+            // The XAML's compiled bindings expect a VersionResultsViewModel as its data context.
+            DataContext = new VersionResultsViewModel(result);
+        }
+    }
+}
