@@ -11,4 +11,10 @@ public class CompareJobState
     public long TotalEntriesEstimate { get; set; }
     public int BucketCount { get; set; }
     public List<int> CompletedBuckets { get; set; } = new();
+    public DuplicateSearchOptions Options { get; set; } = new();
+    /// <summary>Disk name and volume id of each index file (same order as IndexFiles), read while sorting.</summary>
+    public List<string> DiskNames { get; set; } = new();
+    public List<string?> VolumeIds { get; set; } = new();
+    public long EntriesCompared { get; set; }
+    public long EntriesSkipped { get; set; }
 }

@@ -389,5 +389,5 @@ public static class DeleteScriptWriter
     /// <summary>
     /// Index is the row number written to the table and the position in $Roots.
     /// </summary>
-    private sealed record Root(int Index, string Disk, string Original, string VolumeId);
+    private sealed record Root(int Index, string Disk, string Original, string? VolumeId);
 }
