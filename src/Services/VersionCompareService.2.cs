@@ -164,6 +164,16 @@ public class VersionCompareService
     public static int SuggestBucketCount(long totalEntries, int maxEntriesInMemory)
         => (int)Math.Clamp((long)Math.Ceiling(totalEntries * 1.25 / Math.Max(1, maxEntriesInMemory)), 2, MaxBuckets);
 
+    /// <summary>Why <paramref name="count"/> locations cannot be compared (too few, or more than <paramref name="maximum"/>); null when they can.</summary>
+    public static string? LocationCountProblem(int count, int maximum)
+        => count < GeneralSettings.MinVersionLocations
+            ? $"The index files form {count} location(s) with entries. A version comparison needs at least {GeneralSettings.MinVersionLocations}:\n" +
+              "add the index files of another disk or folder."
+            : count > maximum
+                ? $"The index files form {count} locations; at most {maximum} can be compared at once.\n" +
+                  "Remove index files, or raise the maximum number of locations on the Settings tab."
+                : null;
+
     /// <summary>
     /// Runs the comparison. Pass <c>bucketCount = 0</c> to compare entirely in memory.
     /// Otherwise every indexed line is routed to a temporary part keyed by name or path, and the parts

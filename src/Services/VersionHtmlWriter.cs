@@ -313,7 +313,7 @@ public static class VersionHtmlWriter
             }
 
             var latestCells = Enumerable.Range(0, locs.Count).Select(i => LatestVersion.FolderCell(f, i, locs)).ToArray();
-            // Only One, Several and Split give a leader. Identical, Conflict and any other kind
+            // Only One, Several and Split give a leader. Everywhere, Conflict and any other kind
             // give -1, which means no leader.
             int leader = foRet ? at.Leader : -1;
             bool inherit = parent >= 0 && leader >= 0 && parentLeader >= 0 && leader != parentLeader && at.Kind == NewestAtKind.One;
@@ -350,7 +350,7 @@ public static class VersionHtmlWriter
                     break;
             }
             string nav = navCls;
-            string navText = at.Kind == NewestAtKind.Identical ? "✓ " + at.Text : at.Text;
+            string navText = at.Kind == NewestAtKind.Everywhere ? "✓ " + at.Text : at.Text;
             switch (at.Kind)
             {
                 case NewestAtKind.One:
@@ -413,7 +413,7 @@ public static class VersionHtmlWriter
             string fnavCls;
             switch (at.Kind)
             {
-                case NewestAtKind.Identical:
+                case NewestAtKind.Everywhere:
                     fnavCls = "na every";
                     break;
                 case NewestAtKind.Conflict:
@@ -424,7 +424,7 @@ public static class VersionHtmlWriter
                     break;
             }
             string fnav = fnavCls;
-            sb.Append("<td><span class=\"lv ").Append(fnav).Append("\" title=\"").Append(H(at.Tip)).Append("\">").Append(H(at.Kind == NewestAtKind.Identical ? "= " + at.Text : at.Text)).Append("</span>")
+            sb.Append("<td><span class=\"lv ").Append(fnav).Append("\" title=\"").Append(H(at.Tip)).Append("\">").Append(H(at.Kind == NewestAtKind.Everywhere ? "= " + at.Text : at.Text)).Append("</span>")
               .Append("<span class=\"pl st-").Append(r.Status).Append("\">").Append(VersionStyle.StatusGlyph(r.Status)).Append(' ').Append(H(VersionCompareService.StatusText(r.Status))).Append("</span></td>");
 
             EmitCells(i => latestCells[i], i =>
