@@ -74,7 +74,7 @@ public sealed class LatestNodeView : INotifyPropertyChanged
         var best = folder.Locations.Count == 0 ? 0 : folder.Locations.Max(s => s.LatestTicks);
         NewestAtText = at.Kind switch
         {
-            NewestAtKind.Same => "✓ " + at.Text,
+            NewestAtKind.Everywhere => "✓ " + at.Text,
             NewestAtKind.One or NewestAtKind.Several => at.Text + (best > 0 ? "  " + LatestVersion.ShortDate(best, false) : string.Empty),
             _ => at.Text
         };
@@ -87,7 +87,7 @@ public sealed class LatestNodeView : INotifyPropertyChanged
         IconStroke = VersionBrushes.Get(folder.AllIdentical ? "#B4B2A9" : "#B8892B");
     }
 
-    public LatestNodeView(VersionRow row, LatestSelectionState state, LatestNodeView? parent, bool tree)
+    public LatestNodeView(VersionRow row, LatestSelectionState state, LatestNodeView? parent = null, bool isFile = false)
     {
         Row = row;
         _state = state;
@@ -96,12 +96,12 @@ public sealed class LatestNodeView : INotifyPropertyChanged
         // A file sits one level below its parent folder row; without a parent it is at depth 0.
         Depth = parent == null ? 0 : parent.Depth + 1;
         // In the tree a file is shown by its own name under its folder; a flat row keeps its whole path.
-        Name = tree ? VersionCompareService.LastSegment(row.File) : row.File;
+        Name = isFile ? VersionCompareService.LastSegment(row.File) : row.File;
         PathText = row.File;
 
         var at = LatestVersion.FileNewestAt(row, state.Locations);
         At = at;
-        NewestAtText = at.Kind == NewestAtKind.Same ? "= " + at.Text : at.Text;
+        NewestAtText = at.Kind == NewestAtKind.Everywhere ? "= " + at.Text : at.Text;
         NewestAtTip = at.Tip;
         (NewestAtForeground, NewestAtBackground) = AtBrushes(at.Kind == NewestAtKind.One ? NewestAtKind.Several : at.Kind);
         NameWeight = FontWeight.Normal;

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -11,12 +12,12 @@ public partial class VersionResultsWindow : Window
 {
     // ── Virtual-history column templates ─────────────────────────────────────
 
-    /// <summary>Items panel for the virtual-history column: a vertical stack.</summary>
-    private static readonly FuncTemplate<Panel?> VCellPanelTemplate =
-        new(() => new StackPanel { Orientation = Orientation.Vertical });
+    /// <summary>Items panel for the virtual-history column: the cells side by side, under the location headers.</summary>
+    public static readonly FuncTemplate<Panel?> VCellPanelTemplate =
+        new(() => new StackPanel { Orientation = Orientation.Horizontal });
 
     /// <summary>Item template for the virtual-history column.</summary>
-    private static readonly FuncDataTemplate<object> VCellTemplate =
+    public static readonly FuncDataTemplate<object> VCellTemplate =
         new((_, _) => MakeVCell());
 
     // ── Per-cell helpers ─────────────────────────────────────────────────────
@@ -38,13 +39,13 @@ public partial class VersionResultsWindow : Window
         border.Bind(Border.BorderBrushProperty, new Binding("BorderBrush"));
         border.Bind(Border.BorderThicknessProperty, new Binding("BorderThickness"));
         border.Bind(InputElement.CursorProperty, new Binding("Cursor"));
-        border.Bind(ToolTip.TipProperty, new Binding("Tip"));
+        border.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
         var tb = new TextBlock();
         border.Child = tb;
         tb.Bind(TextBlock.TextProperty, new Binding("Text"));
         tb.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
-        tb.Bind(TextBlock.FontWeightProperty, new Binding("FontWeight"));
+        tb.Bind(TextBlock.FontWeightProperty, new Binding("Weight"));
         tb.FontSize = 12;
         tb.VerticalAlignment = VerticalAlignment.Center;
         tb.TextTrimming = TextTrimming.CharacterEllipsis;

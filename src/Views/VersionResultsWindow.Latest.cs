@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using DiskToolkit.Infrastructure;
 using DiskToolkit.Models;
@@ -320,7 +321,7 @@ public partial class VersionResultsWindow
     }
 
     // Filters op de toestand van een kopie.
-    private static readonly (string Header, Func<VersionCopy, bool> Pass)[] StateFilters =
+    private static readonly (string Name, Func<VersionCopy, bool> Match)[] StateFilters =
     {
         ("in any state", _ => true),
         ("is not up to date (missing/older)", c => c.State is CopyState.Missing or CopyState.Older),
@@ -330,15 +331,15 @@ public partial class VersionResultsWindow
         ("is newer", c => c.State == CopyState.Newer),
         ("has a conflict", c => c.State == CopyState.Different),
         ("is identical", c => c.State == CopyState.Identical),
-        ("is the newest / reference", c => c.State is CopyState.Newest or CopyState.OnlyHere),
+        ("is the newest / reference", c => c.State is CopyState.Newest or CopyState.Reference),
         ("exists", c => c.Exists)
     };
 
     // Filters op de status van een rij.
-    private static readonly (string Header, Func<VersionRow, bool> Pass)[] StatusFilters =
+    private static readonly (string Name, Func<VersionRow, bool> Match)[] StatusFilters =
     {
         ("All rows", _ => true),
-        ("Different versions or conflict", r => r.Status is VersionRowStatus.Conflict or VersionRowStatus.DifferentVersions),
+        ("Different versions or conflict", r => r.Status is VersionRowStatus.Conflict or VersionRowStatus.Differs),
         ("Conflicts only", r => r.Status == VersionRowStatus.Conflict),
         ("Missing on some location", r => r.Copies.Any(c => !c.Exists)),
         ("Only on one location", r => r.Status == VersionRowStatus.OnlyOne),

@@ -219,7 +219,7 @@ public partial class VersionResultsWindow
                 // parent's leader. A value of -1 means no leader, so the root and folders without
                 // one leader are never hotspots.
                 int leader = node.At.Kind == NewestAtKind.One ? node.At.Leader : -1;
-                int parentLeader = node.Parent is { At.Kind: NewestAtKind.One or NewestAtKind.Equal or NewestAtKind.Conflict } parent ? parent.At.Leader : -1;
+                int parentLeader = node.Parent is { At.Kind: NewestAtKind.One or NewestAtKind.Everywhere or NewestAtKind.Conflict } parent ? parent.At.Leader : -1;
                 node.IsHotspot = leader >= 0 && parentLeader >= 0 && leader != parentLeader;
             }
         }

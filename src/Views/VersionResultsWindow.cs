@@ -5,17 +5,17 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using System.Collections.Generic;
 public partial class VersionResultsWindow:Window{
- static void AddCell(Grid grid, int row, int col, string text, bool bold=false, bool right=false, string? tip=null){
+ void Cell(int row, int col, string text, bool bold=false, bool alignRight=false, string? tooltip=null){
 var tb=new TextBlock{Text=text};
 tb.FontWeight=bold?FontWeight.SemiBold:FontWeight.Normal;
 tb.Margin=new Thickness(0,1,16,1);
-tb.HorizontalAlignment=right?HorizontalAlignment.Right:HorizontalAlignment.Left;
+tb.HorizontalAlignment=alignRight?HorizontalAlignment.Right:HorizontalAlignment.Left;
 // Column 1 is capped at 260 so long text there ends in an ellipsis; other columns stay unbounded.
 tb.MaxWidth=col==1?260: double.PositiveInfinity;
 tb.TextTrimming=TextTrimming.CharacterEllipsis;
-if(tip!=null){ToolTip.SetTip(tb,tip);}
+if(tooltip!=null){ToolTip.SetTip(tb,tooltip);}
 Grid.SetRow(tb,row);Grid.SetColumn(tb,col);
-grid.Children.Add(tb);
+LocationsGrid.Children.Add(tb);
 }
  void CollectVisible(FolderNodeView node, List<FolderNodeView> list){
  // A hidden folder drops its whole subtree, expanded or not.

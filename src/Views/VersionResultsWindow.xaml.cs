@@ -59,7 +59,7 @@ public partial class VersionResultsWindow : Window
             if (copy.Exists)
             {
                 // Fixed widths keep date, size and path aligned from line to line.
-                sb.Append(VersionCompareService.FormatDate(copy.LastModified, withTime: true).PadRight(19))
+                sb.Append(VersionCompareService.FormatDate(copy.LastModified, seconds: true).PadRight(19))
                     .Append("  ")
                     .Append((copy.Size.HasValue ? CompareService.FormatBytes(copy.Size.Value) : string.Empty).PadLeft(10))
                     .Append("  ")
