@@ -1,8 +1,13 @@
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DiskToolkit.Models;
 using DiskToolkit.Services;
 using DiskToolkit.Views;
@@ -72,6 +77,7 @@ public class VersionResultsTests
         Assert.True(Named<ListBox>(window, "FoldersListBox").ItemCount >= 4);
         // The most out-of-date location is the default copy target.
         Assert.Equal("Old", Named<ComboBox>(window, "TargetComboBox").SelectedItem);
+        Assert.True(Named<Button>(window, "OpenHtmlButton").IsEnabled);
 
         ListBox rows = Named<ListBox>(window, "RowsListBox");
         Assert.Equal(6, rows.ItemCount);
@@ -93,11 +99,19 @@ public class VersionResultsTests
         Assert.Equal(2, rows.ItemCount);
 
         window.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
         ListBox latest = Named<ListBox>(window, "LatestListBox");
-        Assert.Contains(latest.Items.Cast<LatestNodeView>(), n => n.Name == "readme.md");
+        LatestNodeView readme = latest.Items.Cast<LatestNodeView>().First(n => n.Name == "readme.md");
+        // A press on a location's cell chooses it as the source.
+        Border oldCell = window.GetVisualDescendants().OfType<Border>()
+            .First(b => b.Classes.Contains("lcell") && b.DataContext is LatestCellView { Location: 2 } c && c.Node == readme);
+        Point at = oldCell.TranslatePoint(new Point(10, 5), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Assert.Equal(("Old", "1 choice(s)."), (readme.CopyFromText, Named<TextBlock>(window, "LatestInfoText").Text));
+
         Click(window, "Select newest");
         Assert.StartsWith("Selected the newest version: 1 folder choice(s), 1 file choice(s)", Named<TextBlock>(window, "LatestInfoText").Text);
-        LatestNodeView readme = latest.Items.Cast<LatestNodeView>().First(n => n.Name == "readme.md");
         Assert.Equal("Backup", readme.CopyFromText);
         window.Close();
     }
