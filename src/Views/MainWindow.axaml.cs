@@ -467,7 +467,7 @@ public partial class MainWindow : Window
             var missing = job.IndexFiles.Where(f => !File.Exists(f)).ToList();
             // Missing index files block the resume only in the Sorting phase. In later phases the
             // job continues without them.
-            if (missing.Count > 0 && job.Phase == CompareJobPhase.Sorting)
+            if (missing.Count > 0 && job.Phase == ComparePhase.Sorting)
             {
                 await MessageDialog.ShowAsync(this, "Resume job", "These index files are no longer available:\n" + string.Join("\n", missing), "OK");
                 return;
