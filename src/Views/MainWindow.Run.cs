@@ -37,6 +37,7 @@ public partial class MainWindow : Window
         SkipHiddenCheckBox.IsChecked = indexDefaults.SkipHiddenAndSystemFiles;
         FollowLinksCheckBox.IsChecked = indexDefaults.FollowReparsePoints;
         ApplySettingsToUi();
+        ShowLocations();
         DataFolderText.Text = AppPaths.Root;
 
         // The log panel and the progress area are refreshed from the UI thread a few times a second.

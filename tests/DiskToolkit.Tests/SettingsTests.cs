@@ -1,6 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using DiskToolkit.Infrastructure;
 using DiskToolkit.Models;
 using DiskToolkit.Services;
+using DiskToolkit.Views;
 
 namespace DiskToolkit.Tests;
 
@@ -11,24 +14,6 @@ public class SettingsFileCollection;
 [Collection("Settings file")]
 public class SettingsTests
 {
-    [Fact]
-    public void SavedSettings_AreReadBack()
-    {
-        var settings = new AppSettings();
-        settings.General.MaxFilesPerIndexPart = 1234;
-        settings.General.MaxVersionLocations = 7;
-        settings.Versions.MatchMode = VersionMatchMode.FileName;
-        settings.Versions.ExcludedPatterns = ["*.tmp", "Thumbs.db"];
-        SettingsService.Save(settings);
-
-        var loaded = SettingsService.Load();
-
-        Assert.Equal(1234, loaded.General.MaxFilesPerIndexPart);
-        Assert.Equal(7, loaded.General.MaxVersionLocations);
-        Assert.Equal(VersionMatchMode.FileName, loaded.Versions.MatchMode);
-        Assert.Equal(new[] { "*.tmp", "Thumbs.db" }, loaded.Versions.ExcludedPatterns);
-    }
-
     [Theory]
     [InlineData(null)]
     [InlineData("{ this is not json")]
@@ -44,5 +29,43 @@ public class SettingsTests
         Assert.Equal(new GeneralSettings().MaxEntriesInMemory, loaded.General.MaxEntriesInMemory);
         Assert.Equal(10, loaded.General.MaxVersionLocations);
         Assert.Equal(VersionMatchMode.RelativePath, loaded.Versions.MatchMode);
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_OpensWithItsFiveTabs_AndShowsTheLogLines()
+    {
+        AppLog.Info("Start-up line for the log panel.");
+        var window = new MainWindow();
+        window.Show();
+
+        var tabs = window.FindControl<TabControl>("ModeTabs")!;
+        Assert.Equal(new[] { "Create index", "Find duplicates", "Compare versions", "Pending jobs", "Settings" },
+            tabs.Items.Cast<TabItem>().Select(t => t.Header as string));
+        Assert.Contains("Start-up line for the log panel.", window.FindControl<TextBox>("LogTextBox")!.Text);
+        Assert.Equal(AppPaths.Root, window.FindControl<SelectableTextBlock>("DataFolderText")!.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ChangedSettings_AreSavedOnClose_AndSurviveARestart()
+    {
+        File.Delete(AppPaths.SettingsFile);
+        var window = new MainWindow();
+        window.Show();
+        window.FindControl<TextBox>("MaxFilesPerPartTextBox")!.Text = "1234";
+        window.FindControl<TextBox>("MaxVersionLocationsTextBox")!.Text = "99";
+        window.FindControl<RadioButton>("MatchFileNameRadio")!.IsChecked = true;
+        window.FindControl<TextBox>("VersionExcludeTextBox")!.Text = " *.tmp ;Thumbs.db; ";
+        window.Close();
+
+        var loaded = SettingsService.Load();
+        Assert.Equal(1234, loaded.General.MaxFilesPerIndexPart);
+        Assert.Equal(50, loaded.General.MaxVersionLocations);
+        Assert.Equal(VersionMatchMode.FileName, loaded.Versions.MatchMode);
+        Assert.Equal(new[] { "*.tmp", "Thumbs.db" }, loaded.Versions.ExcludedPatterns);
+
+        var restarted = new MainWindow();
+        Assert.Equal("1234", restarted.FindControl<TextBox>("MaxFilesPerPartTextBox")!.Text);
+        Assert.True(restarted.FindControl<RadioButton>("MatchFileNameRadio")!.IsChecked);
     }
 }

@@ -1,16 +1,13 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(DiskToolkit.Tests.TestApp))]
 
 namespace DiskToolkit.Tests;
 
-/// <summary>The application that [AvaloniaFact] tests run windows in, headless.</summary>
-public class TestApp : Application
+/// <summary>[AvaloniaFact] tests run the program's own App (its theme and styles), headless.</summary>
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
