@@ -52,7 +52,6 @@ public partial class MainWindow : Window
         OnUiTimerTick(this, EventArgs.Empty);
         if (CrashGuard.PreviousCrashedSessionLog is not { } log)
             return;
-        AppLog.Warn("The previous session did not end normally. Its log: " + log);
         string? answer = await MessageDialog.ShowAsync(this, "Previous session",
             "The previous session of Disk Toolkit did not end normally (crash, power loss or forced end).\n\n" +
             "Its log file:\n" + log + "\n\nSplit jobs that were running can be resumed on the 'Pending jobs' tab.",
