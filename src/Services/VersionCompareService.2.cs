@@ -859,7 +859,7 @@ public class VersionCompareService
         return result;
     }
 
-    private static uint StableHash(string text)
+    internal static uint StableHash(string text)
     {
         // FNV-1a, stable across languages/systems (string.GetHashCode is randomized per process in .NET).
         uint h = 2166136261;
