@@ -945,10 +945,11 @@ public class VersionCompareService
 
             // A pattern containing a backslash is matched against the relative path, otherwise
             // against the file name. Example: "*.tmp" matches names, while "cache\*" matches
-            // paths.
+            // paths. MatchesSimpleExpression reads '\\' as an escape, so path patterns and paths are
+            // matched with '/' as the separator.
             _patterns = [.. (Options.ExcludedPatterns ?? []).Where(static p => !string.IsNullOrWhiteSpace(p))
                                         .Select(static p => p.Trim().Replace('/', '\\'))
-                                        .Select(static p => (p, IsPath: p.Contains('\\')))];
+                                        .Select(static p => (p.Replace('\\', '/'), IsPath: p.Contains('\\')))];
         }
 
         /// <summary>Filters an entry, computes its comparison key and returns its versioned form (null when skipped).</summary>
@@ -982,7 +983,7 @@ public class VersionCompareService
             // An entry without a size is never excluded by the minimum size.
             if (Options.MinimumFileSize > 0 && f.Size.HasValue && f.Size.Value < Options.MinimumFileSize) { EntriesSkipped++; return null; }
             foreach ((string pattern, bool isPath) in _patterns)
-                if (FileSystemName.MatchesSimpleExpression(pattern, isPath ? relative : name, ignoreCase: true)) { EntriesSkipped++; return null; }
+                if (FileSystemName.MatchesSimpleExpression(pattern, isPath ? relative.Replace('\\', '/') : name, ignoreCase: true)) { EntriesSkipped++; return null; }
 
             // Keys are lowercased, so matching ignores case. In FileName mode, same-named files
             // from any folder fall into one key.

@@ -378,15 +378,8 @@ public partial class VersionResultsWindow : Window
 
         node.IsExpanded = true;
         List<FolderNodeView> insert = [];
-        void Add(FolderNodeView child)
-        {
-            insert.Add(child);
-            if (child.IsExpanded)
-                foreach (FolderNodeView grandchild in child.Children.Where(FolderShown))
-                    Add(grandchild);
-        }
         foreach (FolderNodeView child in node.Children)
-            Add(child);
+            CollectInserted(child, insert);
 
         // Inserting straight after the node gives the same depth first order that
         // RebuildVisibleFolders produces.

@@ -105,13 +105,17 @@ public class VersionCompareTests
         locations[2].Label = "Master";
         locations[1].RootPath = "/data/B/docs";
 
-        var summary = await service.RunAsync(Request(locations, 2, Path.Combine(TestSetup.NewFolder("ref"), "r.json")), 0, progress, CancellationToken.None);
+        var request = Request(locations, 2, Path.Combine(TestSetup.NewFolder("ref"), "r.json"));
+        // A pattern with '\' is matched on the relative path: A's docs/gone.txt is skipped, B's (now gone.txt) is not.
+        request.Options.ExcludedPatterns = ["docs\\gone.*"];
+        var summary = await service.RunAsync(request, 0, progress, CancellationToken.None);
         var report = await VersionCompareService.LoadReportAsync(summary.ReportPath, CancellationToken.None);
 
         Assert.Equal("Master", report.Reference);
         Assert.Equal("Master", report.Locations[2].Label);
         // B's root is now its docs folder: same.txt and only.txt lie outside it, and its files sit one level higher.
-        Assert.Equal(2, summary.EntriesOutsideRoot);
+        Assert.Equal((2L, 1L), (summary.EntriesOutsideRoot, summary.EntriesSkipped));
+        Assert.Equal(["gone.txt"], report.Rows.Select(r => r.File).Where(f => f.Contains("gone")));
         VersionRow newer = report.Rows.Single(r => r.File == "docs\\new.txt");
         Assert.Equal(2, newer.ReferenceLocation);
         Assert.Equal([CopyState.Newer, CopyState.Missing, CopyState.Reference], newer.Copies.Select(c => c.State));

@@ -97,6 +97,13 @@ public class VersionResultsTests
         ListBox folders = Named<ListBox>(window, "FoldersListBox");
         folders.SelectedItem = folders.Items.Cast<FolderNodeView>().First(f => f.Folder.Path == "src");
         Assert.Equal(2, rows.ItemCount);
+        // Under "Only differing folders" the identical photos folder stays hidden when the root is collapsed and opened by its toggle.
+        Named<CheckBox>(window, "OnlyDiffFoldersCheckBox").IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+        Button rootToggle = window.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("toggle") && b.DataContext is FolderNodeView { Depth: 0 });
+        rootToggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        rootToggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(["", "docs", "src"], folders.Items.Cast<FolderNodeView>().Select(f => f.Folder.Path));
 
         window.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
         Dispatcher.UIThread.RunJobs();
