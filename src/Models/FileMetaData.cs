@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DiskToolkit.Models;
 
 /// <summary>
@@ -14,6 +16,8 @@ public class FileMetaData
     public string? LastModified { get; set; }
     public string? Attributes { get; set; }
     public string? Checksum { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? DiskName { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? VolumeId { get; set; }
 }

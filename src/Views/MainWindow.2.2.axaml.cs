@@ -41,6 +41,12 @@ public partial class MainWindow : Window
 
                 if (answer == "Stop and close")
                 {
+                    // The operation may have ended while the question was open: then close now.
+                    if (!_isRunning)
+                    {
+                        Close();
+                        return;
+                    }
                     AppLog.Info("Close requested while running: stopping the operation first.");
                     // Setting this before cancelling means later close attempts return at once
                     // instead of opening another dialog.

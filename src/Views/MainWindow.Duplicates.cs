@@ -194,9 +194,6 @@ public partial class MainWindow
             }
         });
 
-        // A paused job appears on the Pending jobs tab, a finished one leaves it.
-        if (job is not null)
-            RefreshJobs();
         if (result is not null)
             await ShowCompareResultAsync(result.Outcome, result.Summary, job);
     }

@@ -113,7 +113,6 @@ public partial class MainWindow : Window
 
     private async Task ShowIndexResultAsync(IndexRunResult result, IndexJobState job)
     {
-        RefreshJobs();
         // No dialog is shown when the window is to close after the operation.
         if (_closeAfterOperation)
             return;
@@ -124,7 +123,7 @@ public partial class MainWindow : Window
                 ResetProgressBar("Indexing complete!");
                 string? answer = await MessageDialog.ShowAsync(this, "Indexing complete",
                     $"Indexing complete!\n\nFiles indexed: {result.FilesIndexed:N0}\n" +
-                    $"Warnings: {AppLog.WarningCount:N0} (see the log)\n\nIndex file(s):\n  " +
+                    $"Warnings so far (this session): {AppLog.WarningCount:N0} (see the log)\n\nIndex file(s):\n  " +
                     string.Join("\n  ", result.OutputFiles),
                     "Open folder", "OK");
                 if (answer == "Open folder")

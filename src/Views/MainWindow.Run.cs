@@ -117,6 +117,10 @@ public partial class MainWindow : Window
             button.IsEnabled = true;
             SetInputsEnabled(true, button);
             OnUiTimerTick(this, EventArgs.Empty);
+            // The timer no longer updates the bar, so it must not be left indeterminate.
+            MainProgressBar.IsIndeterminate = false;
+            // A run may have added, advanced or finished a pending job.
+            RefreshJobs();
         }
 
         if (_closeAfterOperation)

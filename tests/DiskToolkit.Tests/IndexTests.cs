@@ -63,6 +63,7 @@ public class IndexTests
         Assert.Equal("Disk A", header.DiskName);
         Assert.Equal(root, header.RootPath);
         Assert.Equal(5, header.Entries);
+        Assert.DoesNotContain("\"DiskName\"", File.ReadAllText(file));
         Assert.Equal(new[] { "a.txt", "b.txt", "c.txt", "d.txt", "e.txt" }, entries.Select(e => e.Name).OrderBy(n => n));
         foreach (var entry in entries)
         {

@@ -65,7 +65,7 @@ public class VersionResultsTests
         window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public async Task Window_opens_on_a_report_and_shows_its_rows_filters_details_and_latest_version()
+    public async Task Window_OpensOnAReport_AndShowsItsRowsFiltersDetailsAndLatestVersion()
     {
         VersionReport report = await ThreeLocationReportAsync();
         VersionResultsWindow window = new(report);
@@ -124,7 +124,7 @@ public class VersionResultsTests
     }
 
     [AvaloniaFact]
-    public async Task Copy_plan_to_the_most_out_of_date_location_copies_missing_and_older_files_from_their_newest_source()
+    public async Task CopyPlan_ToTheMostOutOfDateLocation_CopiesMissingAndOlderFilesFromTheirNewestSource()
     {
         VersionReport report = await ThreeLocationReportAsync();
         int target = report.Locations.FindIndex(l => l.Label == "Old");
@@ -147,7 +147,7 @@ public class VersionResultsTests
     }
 
     [AvaloniaFact]
-    public async Task Latest_version_auto_selection_takes_the_most_complete_location_and_the_newer_files_elsewhere()
+    public async Task LatestVersionAutoSelection_TakesTheMostCompleteLocation_AndTheNewerFilesElsewhere()
     {
         VersionReport report = await ThreeLocationReportAsync();
 
