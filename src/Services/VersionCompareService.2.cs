@@ -945,7 +945,7 @@ public class VersionCompareService
 
             // A pattern containing a backslash is matched against the relative path, otherwise
             // against the file name. Example: "*.tmp" matches names, while "cache\*" matches
-            // paths. MatchesSimpleExpression reads '\\' as an escape, so path patterns and paths are
+            // paths. MatchesSimpleExpression reads '\' as an escape, so path patterns and paths are
             // matched with '/' as the separator.
             _patterns = [.. (Options.ExcludedPatterns ?? []).Where(static p => !string.IsNullOrWhiteSpace(p))
                                         .Select(static p => p.Trim().Replace('/', '\\'))
