@@ -449,7 +449,10 @@ foreach ($f in $Files) {
             }
             Copy-Item -LiteralPath $src -Destination $dst -Force -Confirm:$false
             $ti = Get-Item -LiteralPath $dst -Force
+            $ro = $ti.IsReadOnly
+            if ($ro) { $ti.IsReadOnly = $false }
             $ti.LastWriteTimeUtc = $si.LastWriteTimeUtc
+            if ($ro) { $ti.IsReadOnly = $true }
             if ($Verify) {
                 $expected = $f.H
                 if (-not $expected) { $expected = (Get-FileHash -LiteralPath $src -Algorithm SHA256).Hash }

@@ -533,7 +533,7 @@ public class IndexService
             _writer = new Utf8JsonWriter(_stream, new JsonWriterOptions { Indented = true });
             _writer.WriteStartObject();
             _writer.WriteString("diskName", job.DiskName);
-            _writer.WriteString("created", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            _writer.WriteString("created", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
             _writer.WriteString("rootPath", job.RootPath);
             if (!string.IsNullOrEmpty(job.VolumeId))
                 _writer.WriteString("volumeId", job.VolumeId);

@@ -473,7 +473,7 @@ public class VersionCompareService
         {
             json.WriteStartObject();
             json.WriteString("reportType", "versionCompare");
-            json.WriteString("generatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            json.WriteString("generatedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
             json.WriteString("matchMode", opt.MatchMode.ToString());
             if (reference is not null) json.WriteString("reference", reference);
             else json.WriteNull("reference");

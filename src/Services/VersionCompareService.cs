@@ -383,7 +383,10 @@ foreach ($f in $plan) {
             if (-not (Test-Path -LiteralPath $dir -PathType Container)) { [void][System.IO.Directory]::CreateDirectory($dir) }
             Copy-Item -LiteralPath $f.Src -Destination $dst -Force -Confirm:$false
             $ti = Get-Item -LiteralPath $dst -Force
+            $ro = $ti.IsReadOnly
+            if ($ro) { $ti.IsReadOnly = $false }
             $ti.LastWriteTimeUtc = $f.Time
+            if ($ro) { $ti.IsReadOnly = $true }
             if ($Verify) {
                 $expected = (Get-FileHash -LiteralPath $f.Src -Algorithm SHA256).Hash
                 $actual = (Get-FileHash -LiteralPath $dst -Algorithm SHA256).Hash

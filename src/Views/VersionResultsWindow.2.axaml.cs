@@ -10,9 +10,10 @@ namespace DiskToolkit.Views
     {
         public VersionResultsWindow(VersionCheckResult result)
         {
-            InitializeComponent();
-            // The XAML's compiled bindings expect a VersionResultsViewModel as its data context.
+            // The XAML's compiled bindings expect a VersionResultsViewModel as its data context. It is
+            // set first, because InitializeComponent builds the matrix from it.
             DataContext = new VersionResultsViewModel(result);
+            InitializeComponent();
         }
     }
 }

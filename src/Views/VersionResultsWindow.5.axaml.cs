@@ -8,6 +8,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using System;
 using System.Data;
 using System.IO;
@@ -167,10 +168,10 @@ public partial class VersionResultsWindow : Window
 
         StorageProviderExtensions.SaveFilePickerAsync(topLevel.StorageProvider, new FilePickerSaveOptions
         {
-            DefaultExtension = "xlsx",
+            DefaultExtension = "txt",
             Title = "Save File",
             FileTypeChoices = new[] {
-            new FilePickerFileType("Excel File") { Patterns = new[] { "*.xlsx" } }
+            new FilePickerFileType("Unicode Text (tab-separated)") { Patterns = new[] { "*.txt" } }
         }
         }).ContinueWith(task =>
         {
@@ -224,6 +225,8 @@ public partial class VersionResultsWindow : Window
                     }
                 }
             }
-        });
+        }).ContinueWith(failed => Dispatcher.UIThread.Post(() =>
+            _ = MessageDialog.ShowAsync(this, "Export", "The file could not be saved: " + failed.Exception!.GetBaseException().Message, "OK")),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 }
