@@ -1,23 +1,33 @@
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Media;
-using Avalonia.Layout;
 using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace DiskToolkit.Views;
 
-/// <summary>Simple themed modal dialog.</summary>
+/// <summary>
+/// A minimal modal dialog: a message text and a row of buttons.
+/// </summary>
 public static class MessageDialog
 {
     /// <summary>
-    /// Returns the clicked button's label, so callers compare against the exact text; closing by
-    /// the title bar gives null. Duplicate labels cannot be told apart.
+    /// Shows a modal dialog over the owner window and returns the text of
+    /// the clicked button (or null if the window is closed).
     /// </summary>
-    public static Task<string> ShowAsync(Window owner, string title, string message,
+    public static Task<string?> ShowAsync(
+        Window owner,
+        string title,
+        string message,
         params string[] buttons)
     {
-        // With no buttons, a single OK keeps the dialog closable.
-        if (buttons.Length == 0) buttons = new[] { "OK" };
+        // An empty list would leave the dialog without a way to answer except the title bar, so
+        // one OK button is supplied.
+        if (buttons.Length == 0)
+        {
+            buttons = new[] { "OK" };
+        }
+
         var dialog = new Window
         {
             Title = title,
@@ -26,49 +36,62 @@ public static class MessageDialog
             MaxWidth = 640,
             CanResize = false,
             ShowInTaskbar = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
 
-        var row = new StackPanel
+        var buttonRow = new StackPanel
         {
-            HorizontalAlignment = HorizontalAlignment.Right,
             Orientation = Orientation.Horizontal,
-            Spacing = 8,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Spacing = 8
         };
+
+        // The first button is the default (Enter) and the last becomes the cancel button (Escape)
+        // only when its label is Cancel, No or OK. Closing any other way returns null.
         for (int i = 0; i < buttons.Length; i++)
         {
-            var label = buttons[i];
-            // The first button answers Enter and is accented; the last answers Escape only when
-            // labelled Cancel, No or OK.
-            var btn = new Button
+            // Copied into a local so each click handler closes the dialog with its own label.
+            string label = buttons[i];
+            var button = new Button
             {
                 Content = label,
                 MinWidth = 90,
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 IsDefault = i == 0,
                 IsCancel = i == buttons.Length - 1 &&
-                           (label is "Cancel" or "No" or "OK"),
+                           (label == "Cancel" || label == "No" || label == "OK")
             };
+
             if (i == 0)
             {
-                btn.Background = new SolidColorBrush(Color.Parse("#007ACC"));
-                btn.Foreground = Brushes.White;
+                // The first button (the main action) stands out with the
+                // accent color.
+                button.Background = new SolidColorBrush(Color.Parse("#007ACC"));
+                button.Foreground = Brushes.White;
             }
-            btn.Click += (_, _) => dialog.Close(label);
-            row.Children.Add(btn);
+
+            button.Click += (_, _) => dialog.Close(label);
+            buttonRow.Children.Add(button);
         }
 
         dialog.Content = new StackPanel
         {
-            Margin = new Avalonia.Thickness(20),
+            Margin = new Thickness(20),
             Spacing = 16,
             Children =
             {
-                new SelectableTextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MaxWidth = 600 },
-                row,
-            },
+                new SelectableTextBlock
+                {
+                    Text = message,
+                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                    MaxWidth = 600
+                },
+                buttonRow
+            }
         };
 
-        return dialog.ShowDialog<string>(owner);
+        // The task completes with the label passed to Close, or null when the window is closed
+        // without a click.
+        return dialog.ShowDialog<string?>(owner);
     }
 }

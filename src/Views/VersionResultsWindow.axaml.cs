@@ -11,6 +11,7 @@ using System.Linq;
 namespace DiskToolkit.Views;
 
 /// <summary>
+/// Results window listing matches grouped per containing folder.
 /// Report of a cross location file version comparison: totals, per location comparison and missing counts, and a filterable
 /// table of the files.
 /// </summary>
