@@ -9,7 +9,7 @@ namespace DiskToolkit.Services;
 /// </summary>
 public static class LatestVersion
 {
-    /// <summary>Chosen directly on a folder or file row.</summary>
+    /// <summary>'Do not copy', chosen directly on a folder or file row.</summary>
     public const int SkipChoice = -2;
 
     /// <summary>The automatic choices: source location per folder and per file (lowercase keys), and the number of conflicts.</summary>

@@ -10,7 +10,7 @@ using DiskToolkit.Services;
 namespace DiskToolkit.Views;
 
 /// <summary>
-/// The per-location source selection behind the Advanced latest-version panel. Every row is
+/// The per-location source selection behind the Latest version tab. Every row is
 /// identified by its path alone - files included, because the list is a tree now: two same-named
 /// files in different folders are different rows and must never share a choice.
 /// </summary>
@@ -83,8 +83,8 @@ public sealed class LatestNodeView : INotifyPropertyChanged
         NameWeight = folder.AllIdentical ? FontWeight.Normal : FontWeight.SemiBold;
         NameForeground = VersionBrushes.Get(folder.AllIdentical ? "#888780" : "#2C2C2A");
         IconData = VersionBrushes.FolderGeometry;
-        IconFill = VersionBrushes.Get(folder.AllIdentical ? "#EEEDE8" : "#E9C46A");
-        IconStroke = VersionBrushes.Get(folder.AllIdentical ? "#B4B2A9" : "#B8892B");
+        IconFill = VersionBrushes.Get(folder.AllIdentical ? VersionBrushes.FolderSameFill : VersionBrushes.FolderFill);
+        IconStroke = VersionBrushes.Get(folder.AllIdentical ? "#B4B2A9" : VersionBrushes.FolderStroke);
     }
 
     public LatestNodeView(VersionRow row, LatestSelectionState state, LatestNodeView? parent = null, bool isFile = false)
@@ -220,7 +220,7 @@ public sealed class LatestNodeView : INotifyPropertyChanged
             // Order: own location, own "do not copy", inherited "do not copy", inherited location,
             // then nothing.
             var text = picked >= 0 ? LatestVersion.Label(_state.Locations, picked)
-                : picked == -2 ? "✕ do not copy" : effective == -2 ? "not copied" : effective >= 0 ? LatestVersion.Label(_state.Locations, effective) : string.Empty;
+                : picked == LatestVersion.SkipChoice ? "✕ do not copy" : effective == LatestVersion.SkipChoice ? "not copied" : effective >= 0 ? LatestVersion.Label(_state.Locations, effective) : string.Empty;
             // A pick (or one inherited from a folder above) whose location does not have this row is still shown, but marked.
             if (effective >= 0 && !CanBeSource(effective)) text += "  (not there!)";
             return text;
@@ -236,7 +236,7 @@ public sealed class LatestNodeView : INotifyPropertyChanged
             // A pick whose location does not have this row is shown in amber.
             if (effective >= 0 && !CanBeSource(effective)) return VersionBrushes.Get("#854F0B");
             // "Do not copy" picked on this row is shown in red.
-            if (picked == -2) return VersionBrushes.Get("#A32D2D");
+            if (picked == LatestVersion.SkipChoice) return VersionBrushes.Get("#A32D2D");
             // Blue for an own location pick; an inherited pick or none stays grey.
             return VersionBrushes.Get(picked >= 0 ? "#0C447C" : "#888780");
         }

@@ -121,8 +121,8 @@ public class FolderNodeView(VersionFolder folder, IReadOnlyList<VersionLocation>
     public IBrush NameForeground { get; } = VersionBrushes.Get(folder.AllIdentical ? "#888780" : "#2C2C2A");
 
     public Geometry IconData => VersionBrushes.FolderGeometry;
-    public IBrush IconFill { get; } = VersionBrushes.Get(folder.AllIdentical ? "#EEEDE8" : "#E9C46A");
-    public IBrush IconStroke { get; } = VersionBrushes.Get(folder.AllIdentical ? "#B4B2A9" : "#B8892B");
+    public IBrush IconFill { get; } = VersionBrushes.Get(folder.AllIdentical ? VersionBrushes.FolderSameFill : VersionBrushes.FolderFill);
+    public IBrush IconStroke { get; } = VersionBrushes.Get(folder.AllIdentical ? "#B4B2A9" : VersionBrushes.FolderStroke);
 
     public bool HasChildren => Children.Count > 0;
     public string Glyph => Children.Count == 0 ? string.Empty : (_isExpanded ? "▾" : "▸");

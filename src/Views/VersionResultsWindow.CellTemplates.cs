@@ -10,23 +10,23 @@ namespace DiskToolkit.Views;
 
 public partial class VersionResultsWindow : Window
 {
-    // ── Virtual-history column templates ─────────────────────────────────────
+    // ── Latest-version column templates ─────────────────────────────────────
 
-    /// <summary>Items panel for the virtual-history column: the cells side by side, under the location headers.</summary>
-    public static readonly FuncTemplate<Panel?> VCellPanelTemplate =
+    /// <summary>Items panel for the latest-version column: the cells side by side, under the location headers.</summary>
+    public static readonly FuncTemplate<Panel?> LatestCellPanelTemplate =
         new(() => new StackPanel { Orientation = Orientation.Horizontal });
 
-    /// <summary>Item template for the virtual-history column.</summary>
-    public static readonly FuncDataTemplate<object> VCellTemplate =
-        new((_, _) => MakeVCell());
+    /// <summary>Item template for the latest-version column.</summary>
+    public static readonly FuncDataTemplate<object> LatestCellTemplate =
+        new((_, _) => MakeLatestCell());
 
     // ── Per-cell helpers ─────────────────────────────────────────────────────
 
     /// <summary>
-    /// Creates a single virtual-history-column border containing a TextBlock.
+    /// Creates a single latest-version-column border containing a TextBlock.
     /// Appearance, cursor and tooltip are bound to the row item.
     /// </summary>
-    private static Border MakeVCell()
+    private static Border MakeLatestCell()
     {
         // Width 156 minus 6 px padding on each side leaves 144 px for text, and the 2 px side
         // margins make each cell take 160 px. The fixed width is what lets the ellipsis trimming

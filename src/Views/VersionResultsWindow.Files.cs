@@ -99,8 +99,7 @@ public partial class VersionResultsWindow : Window
                 await MessageDialog.ShowAsync(this, "Export", "No rows are shown.", "OK");
                 return;
             }
-            IStorageProvider? provider = StorageProvider;
-            IStorageFile? file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+            IStorageFile? file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Export shown rows to CSV",
                 SuggestedFileName = Path.GetFileNameWithoutExtension(_report.FilePath) + "_filtered.csv",
@@ -194,8 +193,7 @@ public partial class VersionResultsWindow : Window
             // Falls back to the default folder when the report has no directory or that directory
             // is gone.
             folder = folder is { Length: > 0 } && Directory.Exists(folder) ? folder : AppPaths.DefaultReportFolder;
-            IStorageProvider? provider = StorageProvider;
-            IStorageFile? file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+            IStorageFile? file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Save PowerShell copy script",
                 SuggestedFileName = $"Copy_to_{AppPaths.SafeFileName(label)}_{DateTime.Now:yyyyMMdd_HHmm}.ps1",

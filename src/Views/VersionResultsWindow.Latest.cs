@@ -77,7 +77,7 @@ public partial class VersionResultsWindow
             e.Handled = true;
             // -2 means 'do not copy' and -1 means no choice. A second click returns to no choice
             // rather than to any earlier location choice.
-            node.Choice = node.Choice == -2 ? -1 : -2;
+            node.Choice = node.Choice == LatestVersion.SkipChoice ? -1 : LatestVersion.SkipChoice;
             ChoicesChanged();
         }
     }

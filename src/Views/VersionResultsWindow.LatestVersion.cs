@@ -30,14 +30,14 @@ public partial class VersionResultsWindow
         IReadOnlyList<VersionLocation> locations = _report.Locations;
         long allFiles = _report.Totals.Files;
         // The highest number of newest versions on one location; the location(s) with it lead.
-        long globalLatest = locations.Count == 0 ? 0 : locations.Max(l => l.Stats.Newest);
+        long mostNewest = locations.Count == 0 ? 0 : locations.Max(l => l.Stats.Newest);
         LocationCardsPanel.Children.Clear();
         foreach (VersionLocation loc in locations)
         {
             VersionLocationStats stats = loc.Stats;
-            // The check for globalLatest > 0 matters. When no location holds any newest version,
-            // every Newest is 0 and would equal globalLatest, but no card is highlighted.
-            bool leads = globalLatest > 0 && stats.Newest == globalLatest;
+            // The check for mostNewest > 0 matters. When no location holds any newest version,
+            // every Newest is 0 and would equal mostNewest, but no card is highlighted.
+            bool leads = mostNewest > 0 && stats.Newest == mostNewest;
             // Newer and Different are not part of behind. Example: Older 3, Missing 2, Elsewhere 1
             // gives behind = 6.
             long behind = stats.Older + stats.Missing + stats.Elsewhere;
@@ -185,11 +185,11 @@ public partial class VersionResultsWindow
             Dictionary<string, LatestNodeView> byPath = new(StringComparer.Ordinal);
             foreach (VersionFolder folder in _report.Folders)
             {
-                string key = LatestVersion.ParentKey(folder.Path);
+                string parentKey = LatestVersion.ParentKey(folder.Path);
                 // The root (empty path) has no parent. A folder whose parent has not been added
                 // yet gets a null parent and is attached to no SubFolders, so parents must come
                 // before their children in _report.Folders.
-                LatestNodeView? parent = folder.Path.Length == 0 ? null : byPath.GetValueOrDefault(key);
+                LatestNodeView? parent = folder.Path.Length == 0 ? null : byPath.GetValueOrDefault(parentKey);
                 LatestNodeView node = new(folder, _choices, parent);
                 // File rows are matched to folders through these keys, using ParentKey(row.File).
                 byPath[node.Key] = node;

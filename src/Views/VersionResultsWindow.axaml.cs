@@ -11,7 +11,6 @@ using System.Linq;
 namespace DiskToolkit.Views;
 
 /// <summary>
-/// Results window listing matches grouped per containing folder.
 /// Report of a cross location file version comparison: totals, per location comparison and missing counts, and a filterable
 /// table of the files.
 /// </summary>
@@ -156,14 +155,14 @@ public partial class VersionResultsWindow : Window
             Width = 426,
             FontWeight = FontWeight.SemiBold,
         });
-        HeaderPanel.Children.Add(new TextBlock { Text = "Status", Width = 130, FontWeight = FontWeight.SemiBold });
+        HeaderPanel.Children.Add(new TextBlock { Text = "Status", Width = VersionRowView.StatusWidth, FontWeight = FontWeight.SemiBold });
 
         foreach (VersionLocation location in _report.Locations)
         {
             TextBlock header = new()
             {
                 Text = location.Label,
-                Width = 180,
+                Width = VersionRowView.CellWidth,
                 FontWeight = FontWeight.SemiBold,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Padding = new Avalonia.Thickness(8, 0, 0, 0),
