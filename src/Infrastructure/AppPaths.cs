@@ -58,7 +58,7 @@ public static class AppPaths
 
     /// <summary>
     /// Writes to a temporary file and then swaps it in, so a crash halfway through
-    /// never leaves an empty or half-written settings or index file behind.
+    /// never leaves an empty or half-written settings, job or script file behind.
     /// </summary>
     public static void WriteAllTextAtomic(string path, string contents)
     {

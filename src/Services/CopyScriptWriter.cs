@@ -8,7 +8,7 @@ using DiskToolkit.Models;
 namespace DiskToolkit.Services;
 
 /// <summary>
-/// Builds and writes a PowerShell script (ASCII clean) that brings compared directories up to date using the
+/// Builds and writes a PowerShell script that brings compared directories up to date using the
 /// newest version of every file: missing files are copied; existing versions that are older than the newest
 /// are overwritten (with -BackupFolder the older version is backed up first); newer versions and conflicts are
 /// overwritten only when the user asked for it. The script warns when a target disk lacks free space and asks

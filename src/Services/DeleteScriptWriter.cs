@@ -26,7 +26,7 @@ public static class DeleteScriptWriter
     public static DeleteScriptResult Write(string scriptPath, IReadOnlyList<ResultFile> files, string reportPath)
     {
         var roots = new List<Root>();
-        var index = new Dictionary<string, Root>(StringComparer.OrdinalIgnoreCase);
+        var rootsByKey = new Dictionary<string, Root>(StringComparer.OrdinalIgnoreCase);
         var data = new StringBuilder();
         var countsPerDisk = new Dictionary<int, int>();
         long bytes = 0;
@@ -49,13 +49,13 @@ public static class DeleteScriptWriter
             // entry, so the script can check each volume serial separately. A null VolumeId adds
             // nothing to the key.
             string key = file.DiskName + "|" + root + "|" + file.Meta.VolumeId;
-            if (!index.TryGetValue(key, out Root? entry))
+            if (!rootsByKey.TryGetValue(key, out Root? entry))
             {
                 // Index is the entry's position in roots, which is also its position in $Roots in
                 // the script; the script looks a file's disk up by this number.
                 entry = new Root(roots.Count, file.DiskName, root, file.Meta.VolumeId);
                 roots.Add(entry);
-                index[key] = entry;
+                rootsByKey[key] = entry;
             }
 
             // Only the part after the drive root is stored, so the script can join it with

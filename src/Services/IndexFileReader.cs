@@ -77,7 +77,7 @@ public static class IndexFileReader
                 // isFinalBlock is true only after end of file. Before that, a token cut off at the
                 // buffer end is left for the next pass instead of failing.
                 var reader = new Utf8JsonReader(buffer.AsSpan(offset, filled - offset), isFinalBlock: eof, state);
-                long consumed = 0;        // absolute offset consumed in this pass
+                long consumed = 0;        // bytes consumed in this pass, counted from offset
                 JsonReaderState recordedState = state;
 
                 while (true)
@@ -112,17 +112,17 @@ public static class IndexFileReader
                         {
                             // Reading from the reader moves it past the record's EndObject, so the
                             // loop continues after the object.
-                            var one = JsonSerializer.Deserialize<FileMetaData>(ref reader);
-                            if (one != null)
+                            var entry = JsonSerializer.Deserialize<FileMetaData>(ref reader);
+                            if (entry != null)
                             {
-                                if (one.Attributes != null)
+                                if (entry.Attributes != null)
                                 {
                                     // The first occurrence of a value becomes the shared instance;
                                     // later equal strings are replaced by it.
-                                    if (!internedAttrs.TryGetValue(one.Attributes, out string? canon)) internedAttrs[one.Attributes] = one.Attributes;
-                                    else one.Attributes = canon;
+                                    if (!internedAttrs.TryGetValue(entry.Attributes, out string? canon)) internedAttrs[entry.Attributes] = entry.Attributes;
+                                    else entry.Attributes = canon;
                                 }
-                                onFile(one);
+                                onFile(entry);
                             }
                         }
                         // Records that are skipped, or that deserialize to null, still count

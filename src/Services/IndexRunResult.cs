@@ -8,6 +8,6 @@ public class IndexRunResult
     public RunOutcome Outcome { get; set; }
     public List<string> OutputFiles { get; set; } = new();
 
-    /// <summary>Number of files whose SHA256 checksum was computed (excludes files reused from the existing index).</summary>
+    /// <summary>Number of files written to the index (a resumed job includes the parts done earlier).</summary>
     public long FilesIndexed { get; set; }
 }

@@ -133,8 +133,8 @@ public class IndexService
             return writer;
         }
 
-        // The file is renamed into place before it is recorded as completed. FilesIndexed is only
-        // updated here, so the saved count always matches the completed parts.
+        // The file is renamed into place before it is recorded as completed. FilesIndexed is
+        // updated here (and on completion), so the saved count always matches the completed parts.
         void ClosePart()
         {
             if (part is null) return;
@@ -397,8 +397,8 @@ public class IndexService
     /// </summary>
     private static IEnumerable<FileInfo> SafeEnumerateFiles(DirectoryInfo dir, IndexOptions options, bool logErrors)
     {
-        // IgnoreInaccessible is false so access errors surface here and can be logged. A file with
-        // either the Hidden or the System attribute is skipped.
+        // IgnoreInaccessible is false so access errors surface here and can be logged. With
+        // SkipHiddenAndSystemFiles, a file with either the Hidden or the System attribute is skipped.
         var enumOptions = new EnumerationOptions
         {
             RecurseSubdirectories = false,
