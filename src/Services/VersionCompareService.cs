@@ -17,13 +17,13 @@ namespace DiskToolkit.Services;
 /// </summary>
 public class VersionCompareService
 {
-    /// <summary>Estimated heap per indexed entry, used to derive the number of parts automatically.</summary>
+    /// <summary>Estimated heap per indexed entry, used for the memory estimate shown before a large comparison.</summary>
     public const long EstimatedBytesPerEntry = 900;
 
     /// <summary>Maximum number of rows carried into the HTML overview.</summary>
     public const int HtmlMaxRows = 25000;
 
-    /// <summary>Safety cap on the number of temporary bucket files (pods).</summary>
+    /// <summary>Safety cap on the number of temporary bucket files.</summary>
     private const int MaxBuckets = 1024;
 
     /// <summary>Suffix of index files that hold one part of a disk (name_part1, name_part2).</summary>
@@ -38,7 +38,7 @@ public class VersionCompareService
         {
             progress.SetPhase("Reading index files...", files.Count);
 
-            var byDisk = new Dictionary<string, VersionLocation>(StringComparer.OrdinalIgnoreCase);
+            var byLocationKey = new Dictionary<string, VersionLocation>(StringComparer.OrdinalIgnoreCase);
             var locations = new List<VersionLocation>();
             var roots = new Dictionary<VersionLocation, List<string>>();
             int done = 0;
@@ -67,9 +67,9 @@ public class VersionCompareService
                     // and the file name without its _part suffix. Example: "Data_part1" and
                     // "Data_part2" in one folder form one location, while the same disk name in
                     // another folder stays separate.
-                    string volume = $"{Path.GetDirectoryName(file)}|{diskName}|{fileDisk}";
+                    string locationKey = $"{Path.GetDirectoryName(file)}|{diskName}|{fileDisk}";
 
-                    if (!byDisk.TryGetValue(volume, out VersionLocation? loc))
+                    if (!byLocationKey.TryGetValue(locationKey, out VersionLocation? loc))
                     {
                         loc = new VersionLocation
                         {
@@ -78,7 +78,7 @@ public class VersionCompareService
                             VolumeId = header.VolumeId,
                             IndexCreated = FormatDate(header.Created)
                         };
-                        byDisk[volume] = loc;
+                        byLocationKey[locationKey] = loc;
                         locations.Add(loc);
                         roots[loc] = [];
                     }
@@ -441,14 +441,14 @@ public class VersionCompareService
     private static VersionCompareSummary WriteReports(Context ctx, IEnumerable<VersionRow> rows, long rowCount, bool inParts,
                                                       ProgressState progress, CancellationToken token)
     {
-        string csv = ctx.OutputFile;
-        string? dir = Path.GetDirectoryName(csv);
+        string reportFile = ctx.OutputFile;
+        string? dir = Path.GetDirectoryName(reportFile);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        string folders = Path.ChangeExtension(csv, ".csv");
+        string csvFile = Path.ChangeExtension(reportFile, ".csv");
         // The folders summary is named "<name>_folders.csv" next to the report. With no directory
         // it is relative to the working directory.
-        string foldersFile = Path.Combine(dir ?? string.Empty, Path.GetFileNameWithoutExtension(csv) + "_folders.csv");
-        string html = Path.ChangeExtension(csv, ".html");
+        string foldersFile = Path.Combine(dir ?? string.Empty, Path.GetFileNameWithoutExtension(reportFile) + "_folders.csv");
+        string html = Path.ChangeExtension(reportFile, ".html");
 
         VersionCompareOptions opt = ctx.Options;
         string? reference = ctx.Reference >= 0 ? ctx.Locations[ctx.Reference].Label : null;
@@ -466,10 +466,10 @@ public class VersionCompareService
 
         // Each report is written under ".partial" and moved into place only when complete, so an
         // interrupted run never leaves a half-written file under the final name.
-        using (var stream = new FileStream(csv + ".partial", FileMode.Create, FileAccess.Write, FileShare.Read, 64 * 1024))
+        using (var stream = new FileStream(reportFile + ".partial", FileMode.Create, FileAccess.Write, FileShare.Read, 64 * 1024))
         using (var json = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = false }))
         using (StreamWriter? csvWriter = opt.AlsoWriteCsv
-                   ? new StreamWriter(folders + ".partial", false, new UTF8Encoding(true)) : null)
+                   ? new StreamWriter(csvFile + ".partial", false, new UTF8Encoding(true)) : null)
         {
             json.WriteStartObject();
             json.WriteString("reportType", "versionCompare");
@@ -501,7 +501,7 @@ public class VersionCompareService
 
             json.WriteStartArray("rows");
 
-            // One pass over the rows feeds JSON, CSV and HTML together. rowSource may be a reader
+            // One pass over the rows feeds JSON, CSV and HTML together. rows may be a reader
             // over the part files, so it is enumerated only once.
             if (csvWriter is not null) WriteCsvHeader(csvWriter, ctx.Locations);
 
@@ -531,10 +531,10 @@ public class VersionCompareService
             json.WriteEndObject();
         }
 
-        File.Move(csv + ".partial", csv, true);
+        File.Move(reportFile + ".partial", reportFile, true);
         if (opt.AlsoWriteCsv)
         {
-            File.Move(folders + ".partial", folders, true);
+            File.Move(csvFile + ".partial", csvFile, true);
             if (folderTree.Count > 0) WriteFoldersCsv(foldersFile, ctx.Locations, folderTree);
         }
 
@@ -549,7 +549,7 @@ public class VersionCompareService
                 Reference = reference,
                 IdenticalOmitted = !opt.IncludeIdentical,
                 MatchMode = opt.MatchMode,
-                ReportPath = csv,
+                ReportPath = reportFile,
                 Folders = folderTree,
                 Rows = htmlRows,
                 TotalRows = rowCount
@@ -560,7 +560,7 @@ public class VersionCompareService
         AppLog.Info($"Version comparison complete: {t.Files:N0} files - identical {t.Identical:N0}, different versions {t.Differs:N0}, " +
                     $"conflicts {t.Conflict:N0}, missing somewhere {t.Missing:N0}, on one location only {t.OnlyOne:N0}. " +
                     $"Compared {ctx.EntriesCompared:N0} entries, skipped {ctx.EntriesSkipped:N0}, outside root {ctx.EntriesOutsideRoot:N0}. " +
-                    $"Report: {csv}");
+                    $"Report: {reportFile}");
         foreach (VersionLocation loc in ctx.Locations)
         {
             VersionLocationStats s = loc.Stats;
@@ -570,8 +570,8 @@ public class VersionCompareService
 
         return new VersionCompareSummary
         {
-            ReportPath = csv,
-            CsvPath = opt.AlsoWriteCsv ? folders : null,
+            ReportPath = reportFile,
+            CsvPath = opt.AlsoWriteCsv ? csvFile : null,
             FoldersCsvPath = opt.AlsoWriteCsv && folderTree.Count > 0 ? foldersFile : null,
             HtmlPath = opt.AlsoWriteHtml ? html : null,
             Folders = folderTree.Count,
@@ -1047,7 +1047,7 @@ public class VersionCompareService
             var states = new CopyState[n];
             int exists = 0;
             bool anyDifferentContent = false;
-            bool anyNewerElsewhere = false;
+            bool anyDatedDifference = false;
 
             for (int i = 0; i < n; i++)
             {
@@ -1069,11 +1069,11 @@ public class VersionCompareService
                 states[i] = dateOrder > 0 ? CopyState.Newer : dateOrder < 0 ? CopyState.Older : CopyState.Different;
                 // Both Newer and Older set this flag, so any dated difference makes the row
                 // Differs.
-                if (dateOrder == 0) anyDifferentContent = true; else anyNewerElsewhere = true;
+                if (dateOrder == 0) anyDifferentContent = true; else anyDatedDifference = true;
             }
 
             // The reference reads as identical when every other copy matches it.
-            states[reference] = anyDifferentContent || anyNewerElsewhere
+            states[reference] = anyDifferentContent || anyDatedDifference
                 ? (haveReference ? CopyState.Reference : CopyState.Newest)
                 : CopyState.Identical;
 
@@ -1094,7 +1094,7 @@ public class VersionCompareService
             // Precedence: a conflict wins over a dated difference, which wins over completeness.
             // Elsewhere copies count as absent here.
             VersionRowStatus status = anyDifferentContent ? VersionRowStatus.Conflict
-                                    : anyNewerElsewhere ? VersionRowStatus.Differs
+                                    : anyDatedDifference ? VersionRowStatus.Differs
                                     : exists == n ? VersionRowStatus.Identical
                                     : exists == 1 ? VersionRowStatus.OnlyOne
                                     : VersionRowStatus.Missing;
@@ -1116,12 +1116,12 @@ public class VersionCompareService
             long refSize = refEntry!.Size ?? 0;
             for (int i = 0; i < n; i++)
             {
-                bool exists1 = atLoc[i] is not null;
-                bool onlyHere = exists1 && status == VersionRowStatus.OnlyOne;
+                bool hasCopy = atLoc[i] is not null;
+                bool onlyHere = hasCopy && status == VersionRowStatus.OnlyOne;
                 long ticks = atLoc[i]?.Ticks ?? 0;
 
-                CountState(Locations[i].Stats, states[i], exists1, onlyHere, refSize, ticks);
-                if (folder is not null) CountState(folder.Locations[i], states[i], exists1, onlyHere, refSize, ticks);
+                CountState(Locations[i].Stats, states[i], hasCopy, onlyHere, refSize, ticks);
+                if (folder is not null) CountState(folder.Locations[i], states[i], hasCopy, onlyHere, refSize, ticks);
             }
 
             // Suppression comes after all counting; see the totals above.

@@ -285,7 +285,7 @@ public static class VersionHtmlWriter
         }
 
         // One character per location: '1' when that location can be the source of a copy, otherwise '0'.
-        string RootString(Func<int, bool> canBeSource)
+        string SourceMask(Func<int, bool> canBeSource)
         {
             var chars = new char[locs.Count];
             for (int i = 0; i < locs.Count; i++)
@@ -298,24 +298,24 @@ public static class VersionHtmlWriter
             int my = id++;
             string key = f.Path.ToLowerInvariant();
             var at = LatestVersion.FolderNewestAt(f, locs);
-            bool foRet;
+            bool hasLeader;
 
             switch (at.Kind)
             {
                 case NewestAtKind.One:
                 case NewestAtKind.Several:
                 case NewestAtKind.Split:
-                    foRet = true;
+                    hasLeader = true;
                     break;
                 default:
-                    foRet = false;
+                    hasLeader = false;
                     break;
             }
 
             var latestCells = Enumerable.Range(0, locs.Count).Select(i => LatestVersion.FolderCell(f, i, locs)).ToArray();
             // Only One, Several and Split give a leader. Everywhere, Conflict and any other kind
             // give -1, which means no leader.
-            int leader = foRet ? at.Leader : -1;
+            int leader = hasLeader ? at.Leader : -1;
             bool inherit = parent >= 0 && leader >= 0 && parentLeader >= 0 && leader != parentLeader && at.Kind == NewestAtKind.One;
 
             sb.Clear();
@@ -326,7 +326,7 @@ public static class VersionHtmlWriter
             sb.Append("<tr class=\"fo").Append(f.AllIdentical ? " same" : string.Empty).Append("\" data-p=\"").Append(parent)
               .Append("\" data-d=\"").Append(f.Depth).Append("\" data-diff=\"").Append(f.AllIdentical ? '0' : '1')
               .Append("\" data-f=\"").Append(H(key)).Append("\" data-o=\"").Append(H(f.Path))
-              .Append("\" data-c=\"").Append(RootString(i => latestCells[i].CanBeSource)).Append("\">");
+              .Append("\" data-c=\"").Append(SourceMask(i => latestCells[i].CanBeSource)).Append("\">");
             sb.Append("<td class=\"nm\" style=\"padding-left:").Append(6 + f.Depth * 18).Append("px\" title=\"").Append(H(f.Path.Length == 0 ? "(root of every location)" : f.Path))
               .Append("\"><span class=\"tg\">&#9656;</span><span class=\"ic d\"></span>").Append(H(f.Name)).Append("</td>");
 
@@ -349,7 +349,6 @@ public static class VersionHtmlWriter
                     navCls = "na every";
                     break;
             }
-            string nav = navCls;
             string navText = at.Kind == NewestAtKind.Everywhere ? "✓ " + at.Text : at.Text;
             switch (at.Kind)
             {
@@ -371,7 +370,7 @@ public static class VersionHtmlWriter
             if (f.Totals.Missing + f.Totals.OnlyOne > 0) parts.Add($"{f.Totals.Missing + f.Totals.OnlyOne:N0} not everywhere");
             if (f.AllIdentical && f.Files > 0) parts.Add("<span class=\"st-Identical\">= identical</span>");
 
-            sb.Append("<td><span class=\"lv\"><span class=\"").Append(nav).Append("\" title=\"").Append(H(at.Tip)).Append("\">").Append(H(navText)).Append("</span>");
+            sb.Append("<td><span class=\"lv\"><span class=\"").Append(navCls).Append("\" title=\"").Append(H(at.Tip)).Append("\">").Append(H(navText)).Append("</span>");
             if (inherit) sb.Append("<span class=\"hot\" title=\"The newest versions here are on another location than for the folder above.\">●</span>");
             sb.Append("</span><span class=\"pl\">").Append(string.Join(" · ", parts)).Append("</span></td>");
 
@@ -404,7 +403,7 @@ public static class VersionHtmlWriter
                     ? VersionCompareService.RelativeTo(c.Path, c.Location < locs.Count ? locs[c.Location].RootPath : null).Replace('/', '\\') : string.Empty))
                 : r.File;
             sb.Append("<tr class=\"fi\" data-p=\"").Append(parent).Append("\" data-s=\"").Append(r.Status).Append("\" data-f=\"").Append(H(r.File.ToLowerInvariant())).Append("\" data-o=\"").Append(H(other)).Append("\" data-c=\"")
-              .Append(RootString(i => latestCells[i].CanBeSource)).Append("\">");
+              .Append(SourceMask(i => latestCells[i].CanBeSource)).Append("\">");
             // Files are indented 18 px more than folders at the same depth, so they line up under
             // their folder's name and not its toggle.
             sb.Append("<td class=\"nm\" style=\"padding-left:").Append(tree ? 24 + depth * 18 : 6).Append("px\" title=\"").Append(H(r.File)).Append("\"><span class=\"ic f\"></span>")
@@ -423,8 +422,7 @@ public static class VersionHtmlWriter
                     fnavCls = "na";
                     break;
             }
-            string fnav = fnavCls;
-            sb.Append("<td><span class=\"lv ").Append(fnav).Append("\" title=\"").Append(H(at.Tip)).Append("\">").Append(H(at.Kind == NewestAtKind.Everywhere ? "= " + at.Text : at.Text)).Append("</span>")
+            sb.Append("<td><span class=\"lv ").Append(fnavCls).Append("\" title=\"").Append(H(at.Tip)).Append("\">").Append(H(at.Kind == NewestAtKind.Everywhere ? "= " + at.Text : at.Text)).Append("</span>")
               .Append("<span class=\"pl st-").Append(r.Status).Append("\">").Append(VersionStyle.StatusGlyph(r.Status)).Append(' ').Append(H(VersionCompareService.StatusText(r.Status))).Append("</span></td>");
 
             EmitCells(i => latestCells[i], i =>
