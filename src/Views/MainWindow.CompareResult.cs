@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             ? $"\nSkipped entries: {summary.EntriesSkipped:N0} (missing data for the selected criteria, e.g. no checksum or size in the index, or smaller than the minimum size)"
             : string.Empty;
         var csvNote = summary.CsvPath != null ? "\nCSV: " + summary.CsvPath : string.Empty;
-        var open = await MessageDialog.ShowAsync(
+        var choice = await MessageDialog.ShowAsync(
             this,
             "Duplicate search complete",
             $"Duplicate search complete!\n\n" +
@@ -55,11 +55,11 @@ public partial class MainWindow : Window
             "Use 'Show results' to review the duplicates, mark copies to delete and generate a PowerShell delete script.",
             summary.Groups > 0 ? new[] { "Show results", "Open report folder", "OK" } : new[] { "Open report folder", "OK" });
 
-        // Falls back to the default report folder when the report path has no directory part.
-        if (open == "Open report folder")
+        // Falls back to the default report folder when the report path has no parent folder (GetDirectoryName returns null).
+        if (choice == "Open report folder")
             OpenFolder(Path.GetDirectoryName(summary.ReportPath) ?? AppPaths.DefaultReportFolder, summary.ReportPath);
 
-        if (open == "Show results")
+        if (choice == "Show results")
             await OpenResultsAsync(summary.ReportPath);
     }
 }

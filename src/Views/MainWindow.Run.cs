@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         MaxVersionLocationsTextBox.Text = general.MaxVersionLocations.ToString();
         LogRetentionTextBox.Text = general.LogRetentionDays.ToString();
         // The same estimate as the comparisons use: about 900 bytes per entry.
-        long neededMb = (long)general.MaxEntriesInMemory * 900 / 1024 / 1024;
+        long neededMb = general.MaxEntriesInMemory * VersionCompareService.EstimatedBytesPerEntry / 1024 / 1024;
         long availableMb = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024 / 1024;
         MemoryHintText.Text = $"A comparison of more entries is offered to run in parts. This many entries need about " +
                               $"{neededMb:N0} MB of memory; {availableMb:N0} MB are available.";

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             {
                 AppLog.Warn(locationProblem.Replace("\n", " "));
                 // A count below two means too few; any other problem here is reported as too many.
-                ResetProgressBar(usable.Count < 2 ? "Too few locations." : "Too many locations.");
+                ResetProgressBar(usable.Count < GeneralSettings.MinVersionLocations ? "Too few locations." : "Too many locations.");
                 await MessageDialog.ShowAsync(this, "Compare versions", locationProblem, "OK");
                 return;
             }
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
             if (totalEntries > memoryLimit)
             {
                 // Rough estimate: about 900 bytes per entry.
-                long estimatedMb = totalEntries * 900 / 1024 / 1024;
+                long estimatedMb = totalEntries * VersionCompareService.EstimatedBytesPerEntry / 1024 / 1024;
                 // This is an estimate at 900 bytes per entry, computed in long. For example,
                 // 10,000,000 entries give 9,000,000,000 bytes, about 8,583 MB. Note that the
                 // available figure is what the GC reports as usable, not free system memory.
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             await ShowVersionResultAsync(summary);
     }
 
-    async Task ShowVersionResultAsync(VersionCompareSummary s)
+    async Task ShowVersionResultAsync(VersionCompareSummary summary)
     {
         // No dialog is shown when the window is to close after the operation.
         if (_closeAfterOperation)
@@ -186,24 +186,24 @@ public partial class MainWindow : Window
 
         ResetProgressBar("Version comparison complete!");
 
-        var totals = s.Totals;
-        var perLocation = s.Locations.Select(l =>
+        var totals = summary.Totals;
+        var perLocation = summary.Locations.Select(l =>
             $"  {l.Label}: {l.Stats.Present:N0} files - {l.Stats.Identical:N0} identical, {l.Stats.Newest:N0} newest, {l.Stats.Newer:N0} newer, {l.Stats.Older:N0} older, {l.Stats.Different:N0} conflict, {l.Stats.Missing:N0} missing" +
             (l.Stats.Elsewhere > 0 ? $", {l.Stats.Elsewhere:N0} elsewhere" : string.Empty));
 
-        string outputs = "Report: " + s.ReportPath +
-            (s.CsvPath is not null ? "\nCSV: " + s.CsvPath : string.Empty) +
-            (s.FoldersCsvPath is not null ? "\nFolders CSV: " + s.FoldersCsvPath : string.Empty) +
-            (s.HtmlPath is not null ? "\nHTML: " + s.HtmlPath : string.Empty);
+        string outputs = "Report: " + summary.ReportPath +
+            (summary.CsvPath is not null ? "\nCSV: " + summary.CsvPath : string.Empty) +
+            (summary.FoldersCsvPath is not null ? "\nFolders CSV: " + summary.FoldersCsvPath : string.Empty) +
+            (summary.HtmlPath is not null ? "\nHTML: " + summary.HtmlPath : string.Empty);
 
         // The ignored-entries line appears only when at least one entry was skipped or lay outside
         // the root.
-        string skipped = s.EntriesSkipped + s.EntriesOutsideRoot > 0
-            ? $"\nIgnored entries: {s.EntriesSkipped:N0} (excluded / too small), {s.EntriesOutsideRoot:N0} outside the root folder"
+        string skipped = summary.EntriesSkipped + summary.EntriesOutsideRoot > 0
+            ? $"\nIgnored entries: {summary.EntriesSkipped:N0} (excluded / too small), {summary.EntriesOutsideRoot:N0} outside the root folder"
             : string.Empty;
 
         var buttons = new List<string> { "Show results" };
-        if (s.HtmlPath is not null)
+        if (summary.HtmlPath is not null)
             buttons.Add("Open HTML overview");
         buttons.Add("Open report folder");
         buttons.Add("OK");
@@ -211,22 +211,22 @@ public partial class MainWindow : Window
         // Folders minus one is shown only when Folders is positive, so the text never shows -1.
         string choice = await MessageDialog.ShowAsync(this, "Version comparison complete",
             $"Version comparison complete!\n\n" +
-            $"Distinct files: {totals.Files:N0}{(s.Folders > 0 ? $" in {s.Folders - 1:N0} folders" : string.Empty)}\n" +
+            $"Distinct files: {totals.Files:N0}{(summary.Folders > 0 ? $" in {summary.Folders - 1:N0} folders" : string.Empty)}\n" +
             $"  Identical everywhere: {totals.Identical:N0}\n" +
             $"  Different versions: {totals.Differs:N0}\n" +
             $"  Conflicts (different content, same date): {totals.Conflict:N0}\n" +
             $"  Missing on some location: {totals.Missing:N0}\n" +
             $"  On one location only: {totals.OnlyOne:N0}\n\n" +
             $"Per location:\n{string.Join("\n", perLocation)}\n" +
-            $"Entries compared: {s.EntriesCompared:N0}{skipped}\n\n{outputs}",
+            $"Entries compared: {summary.EntriesCompared:N0}{skipped}\n\n{outputs}",
             buttons.ToArray());
 
         if (choice == "Show results")
-            await OpenVersionResultsAsync(s.ReportPath);
-        if (choice == "Open HTML overview" && s.HtmlPath is not null)
-            OpenFile(s.HtmlPath);
+            await OpenVersionResultsAsync(summary.ReportPath);
+        if (choice == "Open HTML overview" && summary.HtmlPath is not null)
+            OpenFile(summary.HtmlPath);
         if (choice == "Open report folder")
-            OpenFolder(Path.GetDirectoryName(s.ReportPath) ?? AppPaths.DefaultReportFolder, s.ReportPath);
+            OpenFolder(Path.GetDirectoryName(summary.ReportPath) ?? AppPaths.DefaultReportFolder, summary.ReportPath);
     }
 
     async void OnOpenVersionReportClicked(object? sender, RoutedEventArgs e)

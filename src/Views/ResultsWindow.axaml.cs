@@ -125,11 +125,11 @@ public partial class ResultsWindow : Window
 
     private void UpdateMarkedText()
     {
-        var allMarkedGroups = _set.Groups.Count(g => g.AllMarked);
+        var allMarkedCount = _set.Groups.Count(g => g.AllMarked);
         MarkedText.Text = _set.MarkedCount == 0
             ? "No files marked for deletion."
             : $"Marked for deletion: {_set.MarkedCount:N0} file(s), {CompareService.FormatBytes(_set.MarkedBytes)}" +
-              (allMarkedGroups > 0 ? $"   WARNING: {allMarkedGroups:N0} group(s) have ALL copies marked" : string.Empty);
+              (allMarkedCount > 0 ? $"   WARNING: {allMarkedCount:N0} group(s) have ALL copies marked" : string.Empty);
     }
 
     private void OnApplyFilterClicked(object? sender, RoutedEventArgs e) => ApplyFilter();
@@ -157,7 +157,7 @@ public partial class ResultsWindow : Window
 
         var rule = ResultService.Rules[RuleComboBox.SelectedIndex].Rule;
         string? value = null;
-        // Disk rules need a disk from the rule combo box, and the path rule needs non-blank text.
+        // Disk rules need a disk from the rule disk combo box, and the path rule needs non-blank text.
         // Other rules pass a null value.
         if (rule is MarkRule.MarkKeepingDisk or MarkRule.UnmarkDisk)
         {
@@ -283,7 +283,7 @@ public partial class ResultsWindow : Window
             _changedSinceScript = false;
 
             var dryRun = "powershell -ExecutionPolicy Bypass -File \"" + result.ScriptPath + "\" -WhatIf";
-            var next = await MessageDialog.ShowAsync(this, "Delete script saved",
+            var answer = await MessageDialog.ShowAsync(this, "Delete script saved",
                 $"The delete script has been saved:\n{result.ScriptPath}\n\n" +
                 $"Files: {result.Files:N0}  -  size: {CompareService.FormatBytes(result.Bytes)}  -  disks: {result.Disks}\n\n" +
                 "NOTHING has been deleted yet. Check the script and run it first as a dry run:\n\n" +
@@ -293,11 +293,11 @@ public partial class ResultsWindow : Window
                 "change 'Current' at the top of the script.",
                 "Copy dry-run command", "Open folder", "OK");
             // Clipboard can be null when the platform has none, and then copying is skipped.
-            if (next == "Copy dry-run command" && Clipboard is not null)
+            if (answer == "Copy dry-run command" && Clipboard is not null)
             {
                 await Clipboard.SetTextAsync(dryRun);
             }
-            if (next == "Open folder")
+            if (answer == "Open folder")
             {
                 OpenInExplorer(result.ScriptPath);
             }

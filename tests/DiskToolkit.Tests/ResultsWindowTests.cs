@@ -9,7 +9,7 @@ namespace DiskToolkit.Tests;
 
 public class ResultsWindowTests
 {
-    private static FileMetaData F(string disk, string path, long size, string modified, string? sum = null) =>
+    private static FileMetaData Entry(string disk, string path, long size, string modified, string? sum = null) =>
         new() { DiskName = disk, Path = path, Name = Path.GetFileName(path), Size = size, LastModified = modified, Checksum = sum };
 
     /// <summary>G1: x.jpg on A, B (newest), C (oldest); G2: y.txt on A and B; G3: z.bin twice on B.</summary>
@@ -18,10 +18,10 @@ public class ResultsWindowTests
         FilePath = "/reports/r.json",
         Duplicates =
         {
-            new DuplicateGroup { FileSize = 1000, WastedBytes = 2000, Files = { F("A", "/A/pics/x.jpg", 1000, "2024-01-01T00:00:00Z", "aa"),
-                F("B", "/B/backup/x.jpg", 1000, "2024-02-01T00:00:00Z", "bb"), F("C", "/C/x.jpg", 1000, "2023-01-01T00:00:00Z") } },
-            new DuplicateGroup { FileSize = 10, Files = { F("A", "/A/docs/y.txt", 10, "2024-01-01T00:00:00Z"), F("B", "/B/y.txt", 10, "") } },
-            new DuplicateGroup { FileSize = 500, Files = { F("B", "/B/one/z.bin", 500, ""), F("B", "/B/two/z.bin", 500, "") } },
+            new DuplicateGroup { FileSize = 1000, WastedBytes = 2000, Files = { Entry("A", "/A/pics/x.jpg", 1000, "2024-01-01T00:00:00Z", "aa"),
+                Entry("B", "/B/backup/x.jpg", 1000, "2024-02-01T00:00:00Z", "bb"), Entry("C", "/C/x.jpg", 1000, "2023-01-01T00:00:00Z") } },
+            new DuplicateGroup { FileSize = 10, Files = { Entry("A", "/A/docs/y.txt", 10, "2024-01-01T00:00:00Z"), Entry("B", "/B/y.txt", 10, "") } },
+            new DuplicateGroup { FileSize = 500, Files = { Entry("B", "/B/one/z.bin", 500, ""), Entry("B", "/B/two/z.bin", 500, "") } },
         }
     });
 

@@ -65,7 +65,7 @@ public class VersionCompareTests
 
         var memory = await service.RunAsync(Request(locations, -1, Path.Combine(output, "memory.json")), 0, progress, CancellationToken.None);
         string[] memoryStats = [.. memory.Locations.Select(l => string.Join(",", Counts(l.Stats)))];
-        string memoryRows = File.ReadAllText(memory.ReportPath);
+        string memoryReport = File.ReadAllText(memory.ReportPath);
         var parts = await service.RunAsync(Request(locations, -1, Path.Combine(output, "parts.json")), 3, progress, CancellationToken.None);
 
         VersionTotals t = memory.Totals;
@@ -77,7 +77,7 @@ public class VersionCompareTests
         Assert.Equal(memoryStats, parts.Locations.Select(l => string.Join(",", Counts(l.Stats))));
         Assert.Equal(JsonSerializer.Serialize(memory.Totals), JsonSerializer.Serialize(parts.Totals));
         string Rows(string report) => report[report.IndexOf("\"folders\"", StringComparison.Ordinal)..];
-        Assert.Equal(Rows(memoryRows), Rows(File.ReadAllText(parts.ReportPath)));
+        Assert.Equal(Rows(memoryReport), Rows(File.ReadAllText(parts.ReportPath)));
 
         Assert.All(new[] { memory.CsvPath, memory.FoldersCsvPath, memory.HtmlPath }, p => Assert.True(File.Exists(p)));
         Assert.Equal(6, File.ReadAllLines(memory.CsvPath!).Length);

@@ -157,7 +157,7 @@ public class VersionResultsTests
 
         Dictionary<string, VersionRow> rows = report.Rows.ToDictionary(r => r.File.ToLowerInvariant());
         List<LatestCopyItem> items = LatestVersion.BuildItems(report.Locations, report.MatchMode,
-            auto.Folders.Select(kv => new KeyValuePair<string, int>(kv.Key, kv.Value)),
+            auto.Folders,
             auto.Files.Select(kv => new KeyValuePair<VersionRow, int>(rows[kv.Key], kv.Value)));
         string script = LatestCopyScriptWriter.Build(report.Locations, items, report.FilePath);
 
